@@ -1,10 +1,7 @@
 using Avalonia;
-using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
-using Avalonia.LogicalTree;
 using Avalonia.Threading;
-using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(M350Remote.Tests.TestApp))]
 // The settings folder and the ports folder are process-wide, so tests run one at a time.
@@ -16,7 +13,7 @@ namespace M350Remote.Tests;
 public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp()
-        => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        => AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
 
 /// <summary>
@@ -64,6 +61,59 @@ public abstract class WindowTest : IDisposable
         var all = new byte[f.Length];
         f.ReadExactly(all);
         return all[from..];
+    }
+
+    /// <summary>A main window, connected to M350 without the MIDI Setup test.</summary>
+    protected MainWindow OpenConnected()
+    {
+        var w = Open();
+        w.Settings.CheckOnConnect = false;
+        w.TestConnect();
+        return w;
+    }
+
+    /// <summary>Appends bytes to in/M350, as the unit would send them.</summary>
+    protected void Receive(params byte[] bytes)
+    {
+        using var f = new FileStream(Path.Combine(Ports, "in", "M350"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+        f.Write(bytes);
+    }
+
+    /// <summary>Control changes on channel 13, as (CC, value) pairs.</summary>
+    protected static byte[] Cc(params (int Cc, int Value)[] messages)
+        => messages.SelectMany(m => new[] { (byte)0xBC, (byte)m.Cc, (byte)m.Value }).ToArray();
+
+    /// <summary>The monitor's lines of one direction ("IN" or "OUT"), without their time.</summary>
+    protected static string[] Lines(MainWindow w, string direction)
+        => w.TestMonitor.Select(l => l[14..]).Where(l => l.StartsWith(direction + " ")).Select(l => l[5..]).ToArray();
+
+    protected static int Index(MainWindow w, string preset) => w.Settings.Presets.FindIndex(p => p.Name == preset);
+
+    protected static PresetRow[] Rows(MainWindow w)
+        => Find<ListBox>(w, l => l.Classes.Contains("presets")).Items.Cast<PresetRow>().ToArray();
+
+    protected static ComboBox Combo(Control root, string item) => Find<ComboBox>(root, c => c.Items.Contains(item));
+
+    protected static Knob Knob(Control root, string caption) => Find<Knob>(root, k => k.Caption == caption);
+
+    protected static ToggleButton Toggle(Control root, string text) => Find<ToggleButton>(root, t => t.Content as string == text);
+
+    /// <summary>Waits for a window that the owner opened, by its title.</summary>
+    protected static async Task<Window> Dialog(Window owner, string title)
+    {
+        Window? found = null;
+        await Until(() => (found = owner.OwnedWindows.FirstOrDefault(d => d.Title == title)) != null);
+        return found!;
+    }
+
+    /// <summary>Clicks a button in a window that the owner opened, once it shows and is enabled.</summary>
+    protected static async Task Answer(Window owner, string title, string button)
+    {
+        Button? found = null;
+        await Until(() => (found = owner.OwnedWindows.Where(d => d.Title == title)
+            .SelectMany(d => d.GetLogicalDescendants().OfType<Button>())
+            .FirstOrDefault(b => b.Content as string == button && b.IsEffectivelyVisible && b.IsEffectivelyEnabled)) != null);
+        Click(found!);
     }
 
     protected static T Find<T>(Control root, Func<T, bool> match) where T : class
