@@ -9,7 +9,10 @@ using Avalonia.Threading;
 
 namespace M350Remote.Tests;
 
-/// <summary>The program's own App, on the headless platform.</summary>
+/// <summary>
+/// The program's own App, on the headless platform. Skia measures text as the desktop does; with
+/// the headless drawing stub the monitor's list cannot scroll to its end once it is full.
+/// </summary>
 public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp()
