@@ -39,6 +39,8 @@ public class MainWindow : Window
     private readonly AppSettings s;
     private readonly MidiPorts midi;
     private bool connected;
+    /// <summary>Counts tap runs; a run stops once a newer one has started.</summary>
+    private volatile int tapRun;
 
     // ---- UI ----
     private ComboBox cbOut = null!, cbIn = null!, cbChan = null!, cbStyle = null!;
@@ -716,6 +718,7 @@ public class MainWindow : Window
         // Only this one line is logged. The four tap messages go straight to midi.Send and never
         // reach the monitor.
         Log($"OUT  Tap x4, {ms} ms apart  (CC {CC_TAP} = 127)");
+        int run = ++tapRun;
         var t = new System.Threading.Thread(() =>
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
@@ -728,6 +731,7 @@ public class MainWindow : Window
                 while (true)
                 {
                     long wait = due - clock.ElapsedMilliseconds;
+                    if (run != tapRun) return;
                     if (wait <= 0) break;
                     // Sleep(1) can return well after a millisecond, so it is used only while the
                     // tap is more than 12 ms away. Closer than that, the loop spins.
