@@ -44,8 +44,8 @@ public class MidiPorts : IDisposable
 
     public virtual bool OpenOutput(string name)
     {
-        // Any previously open port is closed first. On failure the field stays null, so IsOpen
-        // reports false.
+        // Any previously open port is closed first. On failure the device is closed and the field
+        // cleared, so IsOpen reports false.
         CloseOutput();
         try
         {
@@ -54,7 +54,7 @@ public class MidiPorts : IDisposable
             outDev.PrepareForEventsSending();
             return true;
         }
-        catch { outDev = null; return false; }
+        catch { CloseOutput(); return false; }
     }
 
     public virtual bool OpenInput(string name)
@@ -67,7 +67,7 @@ public class MidiPorts : IDisposable
             inDev.StartEventsListening();
             return true;
         }
-        catch { inDev = null; return false; }
+        catch { CloseInput(); return false; }
     }
 
     public virtual void Send(int status, int data1, int data2)
