@@ -24,6 +24,8 @@ public class StoreWindow : Window
     /// keep it within 1–99.
     /// </summary>
     int Slot => (int)(nSlot.Value ?? 1);
+    /// <summary>The location confirmed in step 2, which the recall test recalls.</summary>
+    int StoredSlot => main.Settings.Presets[index].M350Slot;
 
     public StoreWindow(MainWindow main, int index)
     {
@@ -55,7 +57,7 @@ public class StoreWindow : Window
             // Step 2 stays hidden until the send succeeds. Resending clears any earlier yes/no
             // answer and the recall step, so stale results never show next to a new send.
             if (!main.StoreSend(index)) { step2.IsVisible = false; Status("Connect to the M350 first (top bar)."); return; }
-            step2.IsVisible = true; step2Result.IsVisible = false; step3.IsVisible = false;
+            step2.IsVisible = true; step2Result.IsVisible = false; step3.IsVisible = false; statusText.IsVisible = false;
         };
 
         var card1 = Card("1.  Choose the M350 location and send the preset",
@@ -129,15 +131,15 @@ public class StoreWindow : Window
         await Task.Delay(2000);
         // The location-to-program mapping comes from main and depends on the saved numbering
         // setting.
-        int pc = main.ProgramFor(Slot);
+        int pc = main.ProgramFor(StoredSlot);
         main.SendProgram(pc);
         recallBtn.IsEnabled = true;
         step3Result.Children.Clear();
         step3Result.Children.Add(Para("Did the effects come back? What number does the M350 display show now?"));
-        var yes = new Button { Content = $"{Slot:00}", MinWidth = 70 }; yes.Classes.Add("accent");
+        var yes = new Button { Content = $"{StoredSlot:00}", MinWidth = 70 }; yes.Classes.Add("accent");
         // The location one below the requested one, which is what the display shows if the unit
         // counts one higher.
-        var prev = new Button { Content = $"{Math.Max(0, Slot - 1):00}", MinWidth = 70 };
+        var prev = new Button { Content = $"{Math.Max(0, StoredSlot - 1):00}", MinWidth = 70 };
         var none = new Button { Content = "Something else / no change", MinWidth = 200 };
         // 0 means the display matched, -1 means it showed one lower, and 99 means any other
         // result.
@@ -159,14 +161,14 @@ public class StoreWindow : Window
             step3Result.Children.Add(Result("●  Recall works", Color.Parse("#16A34A")));
             step3Result.Children.Add(Para("The M350 recalls this location by program change. To have Set Patch use the stored copy, tick it in Settings."));
         }
-        else if (diff == -1)
+        else if (diff == -1 && s.ProgramForPreset1 == 0)
         {
             // Changes the numbering, then resends the recall for the same location under the new
-            // numbering.
+            // numbering. Once the numbering is already shifted, one lower counts as any other result.
             s.ProgramForPreset1 = 1; s.ProgramOffsetTested = true; s.Save();
-            main.SendProgram(main.ProgramFor(Slot));
+            main.SendProgram(main.ProgramFor(StoredSlot));
             step3Result.Children.Add(Result("●  Corrected", Color.Parse("#16A34A")));
-            step3Result.Children.Add(Para($"The M350 counts program changes one higher than expected. The app has corrected this and sent the recall again: the display should now show {Slot:00}. Run the test again to make sure."));
+            step3Result.Children.Add(Para($"The M350 counts program changes one higher than expected. The app has corrected this and sent the recall again: the display should now show {StoredSlot:00}. Run the test again to make sure."));
         }
         else
         {
