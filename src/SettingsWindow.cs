@@ -27,9 +27,8 @@ public class SettingsWindow : Window {
         static TextBlock Lbl(string t) => new TextBlock { Text = t, VerticalAlignment = VerticalAlignment.Center };
         static TextBlock Note(string t) => new TextBlock { Text = t, Classes = { "note" } };
 
-        var dlg = Dialogs.MakeWindow("Settings", 520);
-        Title = dlg.Title;
-        Width = dlg.Width;
+        Title = "Settings";
+        Width = 520;
         SizeToContent = SizeToContent.Height;
         CanResize = false;
         ShowInTaskbar = false;
