@@ -294,7 +294,7 @@ public class MainWindow : Window
             knobs.VerticalAlignment = VerticalAlignment.Center;
             // The fixed 284-wide first column makes the knobs start at the same x in all three
             // cards.
-            var g = new Grid { ColumnDefinitions = new ColumnDefinitions($"{284d},8,Auto") };
+            var g = new Grid { ColumnDefinitions = new ColumnDefinitions("284,8,Auto") };
             Grid.SetColumn(knobs, 2); g.Children.Add(left); g.Children.Add(knobs);
             return g;
         }
@@ -312,8 +312,7 @@ public class MainWindow : Window
                 Note($"In Level CC {CC_IN} · Mix {CC_MIX} · Effect Bal. {CC_BAL} · Digital In {CC_DIGI} · Bypass {CC_BYPASS}"),
             },
         };
-        string inputTitle = "Input / Output";
-        var inputCard = Card(inputTitle, inputPanel);
+        var inputCard = Card("Input / Output", inputPanel);
 
         cbDelayType = Combo(180, DelayTypes);
         cbDelayType.SelectionChanged += (_, _) =>
@@ -352,13 +351,12 @@ public class MainWindow : Window
             },
         };
         
-        string delayTitle = "Delay / Effects";
         var delaySection = new StackPanel
         {
             Spacing = 8,
             Children = { TwoCol(delayPanel, Row(2, kTiming, kFeedback)), Note($"Type CC {CC_DTYPE} · Off {CC_DOFF} · Timing {CC_TIMING} · Feedback {CC_FEEDBACK} · Tap {CC_TAP}. A tempo taps the delay time in for you.") },
         };
-        var delayCard = Card(delayTitle, delaySection);
+        var delayCard = Card("Delay / Effects", delaySection);
         
         cbRevType = Combo(180, ReverbTypes);
         cbRevType.SelectionChanged += (_, _) =>
@@ -372,8 +370,7 @@ public class MainWindow : Window
         kDecay = MakeKnob("Decay", CC_DECAY);
         kColor = MakeKnob("Color", CC_COLOR);
 
-        string reverbTitle = "Reverb";
-        var reverbCard = Card(reverbTitle, new StackPanel
+        var reverbCard = Card("Reverb", new StackPanel
         {
             Spacing = 8,
             Children =
@@ -1139,14 +1136,13 @@ public class MainWindow : Window
 
     private static NumericUpDown Num(double width, int value, int max = 127)
     {
-        var n = new NumericUpDown
+        return new NumericUpDown
         {
             Width = width, Height = 32, Minimum = 0, Maximum = max, Increment = 1,
             Value = value, FormatString = "0", ParsingNumberStyle = System.Globalization.NumberStyles.Integer,
             VerticalContentAlignment = VerticalAlignment.Center, ShowButtonSpinner = false, AllowSpin = true,
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
-        return n;
     }
 
     private ToggleButton Toggle(string text, double width, Action<bool> changed)
