@@ -78,7 +78,7 @@ public class MidiSetupWindow : Window
         askPanel.Children.Add(new TextBlock { Text = "Did the BYPASS light on the M350 blink 3 times?",
                                               FontWeight = FontWeight.SemiBold });
         askPanel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal,
-                                                Spacing = 8, Children = { (Control)yesBtn, (Control)noBtn } });
+                                                Spacing = 8, Children = { yesBtn, noBtn } });
 
         resultPanel = new StackPanel { IsVisible = false, Spacing = 6 };
 
@@ -87,7 +87,7 @@ public class MidiSetupWindow : Window
                   + "turns bypass on and off 3 times, then asks what you saw. The effects drop out "
                   + "briefly during the test, so run it before you play."),
             new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12,
-                              Children = { (Control)runBtn, (Control)testInfo } },
+                              Children = { runBtn, testInfo } },
             askPanel,
             resultPanel);
 
