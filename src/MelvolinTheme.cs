@@ -113,8 +113,8 @@ public static class MelvolinTheme
         // Hover and pressed shades move toward white on dark palettes and toward black on light
         // ones. This keeps them visible against either background.
         Color bh = Mix(p.Button, hi, 0.06), bp = Mix(p.Button, hi, 0.12);
-        Color ah = Mix(p.Accent, p.Dark ? Colors.White : Colors.Black, 0.10);
-        Color ap = Mix(p.Accent, p.Dark ? Colors.White : Colors.Black, 0.20);
+        Color ah = Mix(p.Accent, hi, 0.10);
+        Color ap = Mix(p.Accent, hi, 0.20);
 
         B("WinBg", p.Window); B("PanelBg", p.Panel); B("HeaderBg", p.Header); B("HeaderFg", p.HeaderText);
         B("Fg", p.Text); B("DimFg", p.Dim); B("BorderBr", p.Border);
