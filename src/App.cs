@@ -25,7 +25,7 @@ public class App : Application
             // The dialog needs an owner window, so a click before the main window exists, or
             // outside a desktop lifetime, does nothing.
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime d && d.MainWindow != null)
-                Dialogs.Message(d.MainWindow, "About TC M350", "TC M350 V2.7\nNorthwind Sound Works\n\nA control panel for the TC Electronic M350.");
+                Dialogs.Message(d.MainWindow, "About TC M350", "TC M350 V" + MainWindow.VersionText + "\nNorthwind Sound Works\n\nA control panel for the TC Electronic M350.");
         };
         menu.Add(about);
         NativeMenu.SetMenu(this, menu);
