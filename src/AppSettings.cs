@@ -28,7 +28,7 @@ public class AppSettings
     public PresetData Current { get; set; } = new() { DelayOn = true, ReverbOn = true };
     public bool DigiIn { get; set; } = false;
     public bool Bypass { get; set; } = false;
-    public bool HideClock { get; set; } = true;   // global clock-off (overrides the per-preset delay type)
+    public bool HideClock { get; set; } = true;   // the MIDI monitor hides incoming clock and active sensing
     public int CurrentPreset { get; set; } = 0;
     /// <summary>The 99 preset slots; null entries mean "unknown" (not yet loaded from the device).</summary>
     public List<PresetData> Presets { get; set; } = new();
